@@ -15,6 +15,15 @@ namespace HIDWiimote.UserModeLib
 		}
 
 		/// <summary>
+		/// Initializes the Status class from a status report's LED flags byte and battery level
+		/// </summary>
+		internal Status(byte LEDs, byte BatteryLevel)
+		{
+			SetLEDState(LEDs);
+			m_BatteryLevel = BatteryLevel;
+		}
+
+		/// <summary>
 		/// The state of the Wii Remote LED's. LED 1 is array element 0
 		/// </summary>
 		public bool[] LEDState

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace HIDWiimote.UserModeLib
@@ -90,6 +91,80 @@ namespace HIDWiimote.UserModeLib
             //Reset to an invalid handle
             this.DeviceInterfaceHandle = (void*)unchecked((int)0xFFFFFFFF);
         } //End of: CloseDevice
+
+        /// <summary>
+        /// Opens the device interface for overlapped reading; false when it cannot be opened.
+        /// </summary>
+        internal unsafe bool OpenDevice()
+        {
+            //Open the device interface: GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING, FILE_FLAG_OVERLAPPED
+            fixed (char* Path = m_DeviceInterfacePath)
+            {
+                DeviceInterfaceHandle = Module1.CreateFileW(Path, 0xC0000000u, 3u, null, 3u, 0x40000000u, null);
+            }
+            if (DeviceInterfaceHandle == (void*)unchecked((int)0xFFFFFFFF))
+                return false;
+            //A zeroed OVERLAPPED for the reader
+            ReadIo = (_OVERLAPPED*)Module1.@new(32ul);
+            return true;
+        } //End of: OpenDevice
+
+        /// <summary>
+        /// Starts the thread that reads the status reports of the device
+        /// </summary>
+        internal void StartContinousReader()
+        {
+            ReaderThread = new Thread(ContinousReaderBody);
+            //Set the Name of the reader thread for debugging
+            ReaderThread.Name = "Continous Reader Thread";
+            StopThread = false;
+            ReaderThread.Start();
+        }
+
+        /// <summary>
+        /// Stops the reader thread, cancelling its pending read, and blocks until it exits
+        /// </summary>
+        private unsafe void StopContinousReader()
+        {
+            if (ReaderThread != null)
+            {
+                StopThread = true;
+                //The reader may start a new read after a cancel, so cancel until it has ended
+                do
+                {
+                    Module1.CancelIoEx(DeviceInterfaceHandle, ReadIo);
+                } while (!ReaderThread.Join(10));
+                ReaderThread = null;
+            }
+        }
+
+        private unsafe void ContinousReaderBody()
+        {
+            byte* Report = stackalloc byte[7];
+            uint BytesRead;
+
+            while (!StopThread)
+            {
+                //Read one status report, 7 bytes; ERROR_IO_PENDING is no failure
+                if ((Module1.ReadFile(DeviceInterfaceHandle, Report, 7u, null, ReadIo) == 0 && Marshal.GetLastPInvokeError() != 997)
+                    || Module1.GetOverlappedResult(DeviceInterfaceHandle, ReadIo, &BytesRead, 1) == 0)
+                {
+                    //A read failing while no stop was asked for means the device is gone
+                    if (!StopThread)
+                    {
+                        CloseDevice();
+                        raise_DeviceRemoved(this, null);
+                    }
+                    break;
+                }
+                //LED flags byte and battery level byte of the report
+                raise_StatusUpdate(this, new Status(Report[3], Report[6]));
+            }
+            //No read is pending any more: free the reader's OVERLAPPED
+            _OVERLAPPED* Io = ReadIo;
+            ReadIo = null;
+            Module1.delete(Io, 32ul);
+        }
 
         private string m_DeviceInterfacePath;
         private unsafe void* DeviceInterfaceHandle;

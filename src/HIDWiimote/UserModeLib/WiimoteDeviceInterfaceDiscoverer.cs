@@ -12,6 +12,18 @@ namespace HIDWiimote.UserModeLib
     public partial class WiimoteDeviceInterfaceDiscoverer : IDisposable
     {
         /// <summary>
+        /// Creates the discoverer; Start begins the search
+        /// </summary>
+        public unsafe WiimoteDeviceInterfaceDiscoverer()
+        {
+            //Initialize members
+            ActiveInterfacesPaths = new List<string>();
+            NativeEnumerator = (WiimoteDeviceInterfaceEnumerator*)Module1.@new(24ul);
+            SearchingThread = null;
+            StopThread = false;
+        }
+
+        /// <summary>
         /// Called when the unamanged library detects a new Wii Remote interface
         /// </summary>
         public event EventHandler<IWiimoteDeviceInterface> NewWiimoteDeviceInterfaceFound;
@@ -92,6 +104,50 @@ namespace HIDWiimote.UserModeLib
                 StopThread = true;
                 SearchingThread.Join();
                 SearchingThread = null;
+            }
+        }
+
+        /// <summary>
+        /// Lists the present device interfaces pass after pass and hands out each one not yet active
+        /// </summary>
+        private unsafe void SearchingThreadBody()
+        {
+            while (!StopThread)
+            {
+                Module1.WiimoteDeviceInterfaceEnumerator_Fill(NativeEnumerator);
+                std.NativeDeviceList* Devices = (std.NativeDeviceList*)NativeEnumerator;
+                for (char** Path = Devices->_Myfirst; Path < Devices->_Mylast; Path++)
+                {
+                    string DeviceInterfacePath = new string(*Path);
+                    bool Active;
+
+                    //Skip devices that are already active
+                    Monitor.Enter(ActiveInterfacesPaths);
+                    Active = ActiveInterfacesPaths.Contains(DeviceInterfacePath);
+                    Monitor.Exit(ActiveInterfacesPaths);
+                    if (Active)
+                        continue;
+
+                    WiimoteDeviceInterface NewDevice = new WiimoteDeviceInterface(DeviceInterfacePath);
+                    //A device that cannot be opened is tried again on the next pass
+                    if (!NewDevice.OpenDevice())
+                        continue;
+
+                    //Mark the device as active
+                    Monitor.Enter(ActiveInterfacesPaths);
+                    ActiveInterfacesPaths.Add(DeviceInterfacePath);
+                    Monitor.Exit(ActiveInterfacesPaths);
+                    NewDevice.DeviceRemoved += OnWiimoteDeviceInterfaceRemoved;
+                    raise_NewWiimoteDeviceInterfaceFound(this, NewDevice);
+                    //Start reading only now, so a handler that subscribed StatusUpdate gets the first report
+                    NewDevice.StartContinousReader();
+                }
+
+                //Wait a quarter of a second before the next pass, ending early once StopThread is set
+                for (int Waited = 0; Waited < 250 && !StopThread; Waited += 10)
+                {
+                    Thread.Sleep(10);
+                }
             }
         }
 
