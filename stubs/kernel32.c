@@ -31,6 +31,11 @@ typedef struct {
     volatile int cancelled;
 } file_handle;
 
+static int invalid(void *handle)
+{
+    return handle == INVALID_HANDLE_VALUE || handle == NULL;
+}
+
 void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t disposition, uint32_t flags, void *template_file)
 {
     size_t length = 0;
@@ -54,7 +59,7 @@ void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *s
 
 int CloseHandle(void *object)
 {
-    if (object == INVALID_HANDLE_VALUE || object == NULL) {
+    if (invalid(object)) {
         errno = ERROR_INVALID_HANDLE;
         return 0;
     }
@@ -66,7 +71,7 @@ int CloseHandle(void *object)
 int ReadFile(void *file, void *buffer, uint32_t size, uint32_t *bytes_read, void *overlapped)
 {
     file_handle *handle = file;
-    if (file == INVALID_HANDLE_VALUE || file == NULL) {
+    if (invalid(file)) {
         errno = ERROR_INVALID_HANDLE;
         return 0;
     }
@@ -83,7 +88,7 @@ int GetOverlappedResult(void *file, void *overlapped, uint32_t *bytes_transferre
 {
     file_handle *handle = file;
     struct stat st;
-    if (file == INVALID_HANDLE_VALUE || file == NULL) {
+    if (invalid(file)) {
         errno = ERROR_INVALID_HANDLE;
         return 0;
     }
@@ -114,7 +119,7 @@ int GetOverlappedResult(void *file, void *overlapped, uint32_t *bytes_transferre
 int CancelIoEx(void *file, void *overlapped)
 {
     file_handle *handle = file;
-    if (file == INVALID_HANDLE_VALUE || file == NULL || !handle->pending) {
+    if (invalid(file) || !handle->pending) {
         errno = ERROR_NOT_FOUND;
         return 0;
     }

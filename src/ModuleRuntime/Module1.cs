@@ -120,7 +120,7 @@ internal static unsafe class Module1
                 while (DevicePath[Length] != '\0')
                     Length++;
                 char* Path = (char*)@new((ulong)((Length + 1) * sizeof(char)));
-                Buffer.MemoryCopy(DevicePath, Path, (Length + 1) * sizeof(char), Length * sizeof(char));
+                Buffer.MemoryCopy(DevicePath, Path, (Length + 1) * sizeof(char), (Length + 1) * sizeof(char));
                 NativeDeviceList_Add(Devices, Path);
             }
             delete(Detail, RequiredSize);
