@@ -32,19 +32,15 @@ namespace HIDWiimote.UserModeLib
         /// Occurs when the Device Interface is disconnected
         /// </summary>
         public virtual event EventHandler DeviceRemoved;
-        protected virtual void raise_DeviceRemoved(object value0, System.EventArgs value1)
+        protected virtual void raise_DeviceRemoved(object sender, System.EventArgs e)
         {
-            EventHandler value2;
-            EventHandler _DeviceRemovedTemp1;
-
             // Handlers are copied to a local first so one unsubscribing on another thread between
             // the null check and the call cannot cause a null invoke.
-            value2 = DeviceRemoved;
-            _DeviceRemovedTemp1 = value2;
-            if (_DeviceRemovedTemp1 != null)
+            EventHandler Handlers = DeviceRemoved;
+            if (Handlers != null)
             {
                 // Disconnect raises this with null EventArgs, so handlers must not use e.
-                _DeviceRemovedTemp1(value0, value1);
+                Handlers(sender, e);
             }
         }
 
@@ -52,16 +48,12 @@ namespace HIDWiimote.UserModeLib
         /// Occurs when a device status report is requested or received by the driver
         /// </summary>
         public virtual event EventHandler<Status> StatusUpdate;
-        protected virtual void raise_StatusUpdate(object value0, Status value1)
+        protected virtual void raise_StatusUpdate(object sender, Status e)
         {
-            EventHandler<Status> value2;
-            EventHandler<Status> _StatusUpdateTemp1;
-
-            value2 = StatusUpdate;
-            _StatusUpdateTemp1 = value2;
-            if (_StatusUpdateTemp1 != null)
+            EventHandler<Status> Handlers = StatusUpdate;
+            if (Handlers != null)
             {
-                _StatusUpdateTemp1(value0, value1);
+                Handlers(sender, e);
             }
         }
 

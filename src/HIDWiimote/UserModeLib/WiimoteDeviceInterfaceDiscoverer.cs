@@ -32,18 +32,13 @@ namespace HIDWiimote.UserModeLib
         /// The same local-copy pattern as the device events, so a concurrent unsubscribe cannot
         /// cause a null invoke.
         /// </summary>
-        protected void raise_NewWiimoteDeviceInterfaceFound(object value0, IWiimoteDeviceInterface value1)
+        protected void raise_NewWiimoteDeviceInterfaceFound(object sender, IWiimoteDeviceInterface e)
         {
-            EventHandler<IWiimoteDeviceInterface> value2;
-            EventHandler<IWiimoteDeviceInterface> _NewWiimoteDeviceInterfaceFoundTemp1;
-
-            value2 = NewWiimoteDeviceInterfaceFound;
-            _NewWiimoteDeviceInterfaceFoundTemp1 = value2;
-            if (_NewWiimoteDeviceInterfaceFoundTemp1 != null)
+            EventHandler<IWiimoteDeviceInterface> Handlers = NewWiimoteDeviceInterfaceFound;
+            if (Handlers != null)
             {
-                _NewWiimoteDeviceInterfaceFoundTemp1(value0, value1);
-            } //End of: If _NewWiimoteDeviceInterfaceFoundTemp1 <> Nothing Then
-
+                Handlers(sender, e);
+            }
         }
 
         /// <summary>
