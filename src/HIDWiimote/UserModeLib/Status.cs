@@ -75,20 +75,16 @@ namespace HIDWiimote.UserModeLib
 			// values.
 			m_LEDState = new bool[4];
 			//LED1 set = LED1 bool true    LED1 clear = LED1 bool false
-			bool LED1 = (byte)(LEDs & 0x10)>>4 > 0 ? true : false;
-			m_LEDState[0] = LED1;
+			m_LEDState[0] = (LEDs & 0x10) != 0;
 
 			//Check LED2
-			bool LED2 = (byte)(LEDs & 0x20)>>5 > 0 ? true : false;
-			m_LEDState[1] = LED2;
+			m_LEDState[1] = (LEDs & 0x20) != 0;
 
 			//Check LED3
-			bool LED3 = (byte)(LEDs & 0x40)>>6 > 0 ? true : false;
-			m_LEDState[2] = LED3;
+			m_LEDState[2] = (LEDs & 0x40) != 0;
 
 			//Check LED4
-			bool LED4 = (byte)(LEDs & 0x80)>>7 > 0 ? true : false;
-			m_LEDState[3] = LED4;
+			m_LEDState[3] = (LEDs & 0x80) != 0;
 		}
 
 		/// <summary>
