@@ -83,10 +83,7 @@ namespace ModuleRuntime
         protected ModuleLoadExceptionHandlerException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         {
-            const string key = "NestedException";
-            var type = typeof(global::System.Exception);
-            NestedException = (global::System.Exception)info.GetValue(key, type);
-            GC.KeepAlive(this);
+            NestedException = (global::System.Exception)info.GetValue("NestedException", typeof(global::System.Exception));
         }
 
         public global::System.Exception NestedException
@@ -107,28 +104,20 @@ namespace ModuleRuntime
         /// </summary>
         public override string ToString()
         {
-            string ns;
-            string ss;
+            string innerText;
+            string nestedText;
 
             if (InnerException != null)
-                ns = InnerException.ToString();
+                innerText = InnerException.ToString();
             else
-                ns = String.Empty;
+                innerText = String.Empty;
 
             if (NestedException != null)
-                ss = NestedException.ToString();
+                nestedText = NestedException.ToString();
             else
-                ss = String.Empty;
+                nestedText = String.Empty;
 
-            var fs = System.String.Format(formatString,
-new object[]                {
-                    GetType(),
-                                                                    Message??String.Empty,
-ns ?? String.Empty,
-ss ?? String.Empty,
-            });
-            GC.KeepAlive(this);
-            return fs;
+            return String.Format(formatString, GetType(), Message ?? String.Empty, innerText, nestedText);
         }
 
         /// <summary>
@@ -139,11 +128,7 @@ ss ?? String.Empty,
         public override void GetObjectData(SerializationInfo info, StreamingContext context)
         {
             base.GetObjectData(info, context);
-            const string key1 = "NestedException";
-            var type1 = typeof(global::System.Exception);
-            var v1 = NestedException;
-            info.AddValue(key1, v1, type1);
-            GC.KeepAlive(this);
+            info.AddValue("NestedException", NestedException, typeof(global::System.Exception));
         }
     }
 
@@ -172,7 +157,6 @@ ss ?? String.Empty,
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(_lock, ref LockTaken);
                 // Preparing the handler now means no JIT compilation is needed when it runs during
                 // unload.
@@ -201,9 +185,9 @@ ss ?? String.Empty,
         {
             // One delegate serves both events, and the stack is never popped, so if both events
             // are raised every handler runs once per event.
-            var v1 = new EventHandler(SingletonDomainUnload);
-            global::System.AppDomain.CurrentDomain.DomainUnload += v1;
-            global::System.AppDomain.CurrentDomain.ProcessExit += v1;
+            var handler = new EventHandler(SingletonDomainUnload);
+            global::System.AppDomain.CurrentDomain.DomainUnload += handler;
+            global::System.AppDomain.CurrentDomain.ProcessExit += handler;
         }
 
         [global::System.Security.SecurityCritical()]
@@ -216,7 +200,6 @@ ss ?? String.Empty,
             RuntimeHelpers.PrepareConstrainedRegions();
             try
             {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(_lock, ref LockTaken);
                 enumerator = this.GetEnumerator();
                 try
