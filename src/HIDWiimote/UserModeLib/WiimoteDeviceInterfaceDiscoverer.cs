@@ -53,10 +53,8 @@ namespace HIDWiimote.UserModeLib
             //Dispose the native enumerator 
             if (NativeEnumerator != null)
             {
-                WiimoteDeviceInterfaceEnumerator* Enumerator;
-                Enumerator = NativeEnumerator;
-                Module1.rk((std.NativeDeviceList*)Enumerator);
-                Module1.delete(Enumerator, 24ul);
+                Module1.rk((std.NativeDeviceList*)NativeEnumerator);
+                Module1.delete(NativeEnumerator, 24ul);
                 // Clearing the pointer makes a second Dispose skip this block instead of deleting
                 // twice.
                 NativeEnumerator = null;
@@ -158,8 +156,6 @@ namespace HIDWiimote.UserModeLib
             ActiveInterfacesPaths.Remove(DisconnectedDevice.DeviceInterfacePath);
             //Unlock device tracking list
             Monitor.Exit(ActiveInterfacesPaths);
-            // Keeps this instance reachable until the handler has finished with the list.
-            GC.KeepAlive(this);
         }
 
         /// <summary>
@@ -181,7 +177,6 @@ namespace HIDWiimote.UserModeLib
             // SuppressFinalize is called only after the cleanup, so if the cleanup throws,
             // finalization is still requested.
             GC.SuppressFinalize(this);
-            GC.KeepAlive(this);
         }
         #endregion
 
