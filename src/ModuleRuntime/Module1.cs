@@ -101,7 +101,7 @@ internal static unsafe class Module1
         rk(Devices);
         //DIGCF_PRESENT | DIGCF_DEVICEINTERFACE
         void* DeviceInfoSet = SetupDiGetClassDevsW((_GUID*)&ClassGuid, null, null, 0x12u);
-        if (DeviceInfoSet == (void*)unchecked((int)0xFFFFFFFF))
+        if (DeviceInfoSet == (void*)-1)
             return;
         //cbSize is the first member
         *(int*)&DeviceInterfaceData = sizeof(_SP_DEVICE_INTERFACE_DATA);

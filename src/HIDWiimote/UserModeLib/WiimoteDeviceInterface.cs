@@ -8,13 +8,13 @@ namespace HIDWiimote.UserModeLib
     partial class WiimoteDeviceInterface : IWiimoteDeviceInterface
     {
         /// <summary>
-        /// unchecked((int)0xFFFFFFFF) is -1; the class uses it as its invalid-handle marker, and
+        /// (void*)-1 is the class's invalid-handle marker, INVALID_HANDLE_VALUE, and
         /// Disconnect and CloseDevice reset the handle to the same value.
         /// </summary>
         public unsafe WiimoteDeviceInterface(string DeviceInterfacePath)
         {
             //Initialize members
-            DeviceInterfaceHandle = (void*)unchecked((int)0xFFFFFFFF);
+            DeviceInterfaceHandle = (void*)-1;
             ReaderThread = null;
             StopThread = false;
             m_DeviceInterfacePath = DeviceInterfacePath;
@@ -67,7 +67,7 @@ namespace HIDWiimote.UserModeLib
             //Close Device Interface Handle
             Module1.CloseHandle(DeviceInterfaceHandle);
             //Reset to an invalid handle
-            this.DeviceInterfaceHandle = (void*)unchecked((int)0xFFFFFFFF);
+            this.DeviceInterfaceHandle = (void*)-1;
             //Raise the DeviceRemoved event
             raise_DeviceRemoved(this, null);
         }
@@ -81,7 +81,7 @@ namespace HIDWiimote.UserModeLib
             //Close the device interface
             Module1.CloseHandle(DeviceInterfaceHandle);
             //Reset to an invalid handle
-            this.DeviceInterfaceHandle = (void*)unchecked((int)0xFFFFFFFF);
+            this.DeviceInterfaceHandle = (void*)-1;
         } //End of: CloseDevice
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace HIDWiimote.UserModeLib
             {
                 DeviceInterfaceHandle = Module1.CreateFileW(Path, 0xC0000000u, 3u, null, 3u, 0x40000000u, null);
             }
-            if (DeviceInterfaceHandle == (void*)unchecked((int)0xFFFFFFFF))
+            if (DeviceInterfaceHandle == (void*)-1)
                 return false;
             //A zeroed OVERLAPPED for the reader
             ReadIo = (_OVERLAPPED*)Module1.@new(32ul);
