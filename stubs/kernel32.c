@@ -31,9 +31,13 @@ typedef struct {
     volatile int cancelled;
 } file_handle;
 
+/* True, with ERROR_INVALID_HANDLE as the last error, for a handle CreateFileW never gave. */
 static int invalid(void *handle)
 {
-    return handle == INVALID_HANDLE_VALUE || handle == NULL;
+    if (handle != INVALID_HANDLE_VALUE && handle != NULL)
+        return 0;
+    errno = ERROR_INVALID_HANDLE;
+    return 1;
 }
 
 void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *security, uint32_t disposition, uint32_t flags, void *template_file)
@@ -59,10 +63,8 @@ void *CreateFileW(const uint16_t *name, uint32_t access, uint32_t share, void *s
 
 int CloseHandle(void *object)
 {
-    if (invalid(object)) {
-        errno = ERROR_INVALID_HANDLE;
+    if (invalid(object))
         return 0;
-    }
     close(((file_handle *)object)->fd);
     free(object);
     return 1;
@@ -71,10 +73,8 @@ int CloseHandle(void *object)
 int ReadFile(void *file, void *buffer, uint32_t size, uint32_t *bytes_read, void *overlapped)
 {
     file_handle *handle = file;
-    if (invalid(file)) {
-        errno = ERROR_INVALID_HANDLE;
+    if (invalid(file))
         return 0;
-    }
     handle->buffer = buffer;
     handle->size = size;
     handle->cancelled = 0;
@@ -88,10 +88,8 @@ int GetOverlappedResult(void *file, void *overlapped, uint32_t *bytes_transferre
 {
     file_handle *handle = file;
     struct stat st;
-    if (invalid(file)) {
-        errno = ERROR_INVALID_HANDLE;
+    if (invalid(file))
         return 0;
-    }
     for (;;) {
         if (handle->cancelled) {
             handle->pending = 0;
